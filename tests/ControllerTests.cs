@@ -12,8 +12,8 @@ namespace CaoProv.Tests
     public class ControllerTests
     {
         // 公開の MAVLink 2 実装で作った電文(255/190 の COMMAND_LONG と 1/1 の COMMAND_ACK)
-        private const string ArmCommandLong = "fd20000000ffbe4c00000000803f000000000000000000000000000000000000000000000000900101019e4e";
-        private const string ArmCommandAck = "fd0a00000501014d00009001000000000000ffbe5903";
+        internal const string ArmCommandLong = "fd20000000ffbe4c00000000803f000000000000000000000000000000000000000000000000900101019e4e";
+        internal const string ArmCommandAck = "fd0a00000501014d00009001000000000000ffbe5903";
 
         [Fact]
         public async Task ArmOverTcp_SendsTheCommandLongFrame_AndReturnsTheAck()
