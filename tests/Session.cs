@@ -39,7 +39,7 @@ namespace CaoProv.Tests
         public bool Received(string description, Func<object[], bool> match, int seconds = 15)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (m_Messages.TryTake(out var message, end - DateTime.Now > TimeSpan.Zero ? end - DateTime.Now : TimeSpan.Zero))
+            while (m_Messages.TryTake(out var message, TimeSpan.FromMilliseconds(Math.Max(0, (end - DateTime.Now).TotalMilliseconds))))
             {
                 if (message.Description == description && match((object[])message.Value))
                 {

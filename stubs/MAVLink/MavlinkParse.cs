@@ -77,11 +77,12 @@ namespace MAVLink
             packet[9] = (byte)(id >> 16);
             Array.Copy(payload, 0, packet, 10, length);
 
+            // 最後に CRC_EXTRA を加える
+            byte crcExtra = Messages[id].CrcExtra;
             ushort crc = 0xFFFF;
             for (int i = 1; i < length + 11; i++)
             {
-                // 最後に CRC_EXTRA を加える
-                byte b = i < length + 10 ? packet[i] : Messages[id].CrcExtra;
+                byte b = i < length + 10 ? packet[i] : crcExtra;
                 int tmp = (b ^ crc) & 0xFF;
                 tmp = (tmp ^ (tmp << 4)) & 0xFF;
                 crc = (ushort)((crc >> 8) ^ (tmp << 8) ^ (tmp << 3) ^ (tmp >> 4));
