@@ -313,6 +313,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             //通信関連の終了
             DisposeManagedObjects();
 
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             DebugLog(nameof(FinalDisconnect), $"End", DebugLevel.INFO);
         }
 
@@ -331,7 +332,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
 
             // thread を安全に終了
             int count = 0;
-            while (m_StopFlags != 7)
+            while (m_StopFlags != (m_HeartBeatThread == null ? 6 : 7))
             {
                 Thread.Sleep(100);
                 count++;
@@ -938,8 +939,11 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
 
                 this.DebugLog(nameof(SendDoReposition), $"送信 : メッセージ→{MAVLINK_MSG_ID.COMMAND_LONG.ToString()} パラメータ→param1:{m_Param[0].ToString()}, param2:{m_Param[1].ToString()}, param3:{m_Param[2].ToString()}, param4:{m_Param[3].ToString()}, param5:{m_Param[4].ToString()}, param6:{m_Param[5].ToString()}, param7:{m_Param[6].ToString()}, command:{((ushort)m_SendCommand).ToString()}, target_system:{m_TargetSystem.ToString()}, target_component:{m_TargetComponent.ToString()}, confirmation:{m_Confirmation.ToString()}", DebugLevel.DEBUG);
 
-                // メッセージ送信
-                returnValue = SendStop(sendMsg, false);
+                // メッセージ送信(通知受信スレッドと排他)
+                lock (m_ProcLock)
+                {
+                    returnValue = SendStop(sendMsg, false);
+                }
             }
             catch (Exception exception)
             {
@@ -1117,7 +1121,6 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                                 if (retryCount == (m_SendRetryExecCount - 1))
                                 {
                                     //送信リトライ上限超過の場合、回復不能エラーを送り、プロバイダ停止
-                                    m_StopFlags += 1;
                                     m_Fatal = true;
                                     throw new COMException("HEARTBEATの送信に失敗しました。 " + exception.ToString());
                                 }
@@ -1129,10 +1132,10 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                 }
                 catch (Exception e)
                 {
-                    m_StopFlags += 1;
+                    Interlocked.Add(ref m_StopFlags, 1);
                     m_Fatal = true;
                     DebugLog("SendHeartBeat", $"ERROR {e.ToString()}", DebugLevel.FATAL);
-                    throw e;
+                    return;
                 }
                 finally
                 {
@@ -1144,7 +1147,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                 }
             }
             DebugLog(nameof(SendHeartbeat), $"End", DebugLevel.INFO);
-            m_StopFlags += 1;
+            Interlocked.Add(ref m_StopFlags, 1);
         }
 
         /// <summary>
@@ -1341,6 +1344,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                                 if (isSTX_v1 > -1 && isSTX_v2 < 0)
                                 {
                                     DebugLog(nameof(Connection), $"xxxxx受信した電文の形式はMAVLink1です。xxxxx", DebugLevel.ERROR);
+                                    sock.Close();
                                     throw new COMException("接続がタイムアウトしました", unchecked((int)0x80000900));
                                 }
 
@@ -1392,15 +1396,25 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                         sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                         IAsyncResult ar = sock.BeginConnect(m_RemoteIP, m_LocalPort, null, null);
-                        bool result = ar.AsyncWaitHandle.WaitOne();
-                        sock.EndConnect(ar);
+                        bool result = ar.AsyncWaitHandle.WaitOne(m_ConnTimeout);
 
                         DebugLog(nameof(Connection), $"TCP Connection Start", DebugLevel.INFO);
 
                         // WaitOneのタイムアウトによる場合
                         if (result == false)
                         {
+                            sock.Close();
                             throw new COMException("接続がタイムアウトしました", unchecked((int)0x80000900));
+                        }
+                        try
+                        {
+                            sock.EndConnect(ar);
+                        }
+                        catch (SocketException)
+                        {
+                            // 接続失敗の場合は、ソケット資源を解放
+                            sock.Close();
+                            throw;
                         }
                     }
                     else
@@ -1739,7 +1753,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                 }
             }
             DebugLog(nameof(NoticeMsgReceive), $"End", DebugLevel.INFO);
-            m_StopFlags += 2;
+            Interlocked.Add(ref m_StopFlags, 2);
         }
 
         /// <summary>
@@ -1990,7 +2004,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                 DebugLog(nameof(ReadDroneTelegram), $"例外発生：{e.Message}", DebugLevel.FATAL);
             }
             DebugLog(nameof(ReadDroneTelegram), $"End", DebugLevel.INFO);
-            m_StopFlags += 4;
+            Interlocked.Add(ref m_StopFlags, 4);
         }
 
         private bool CheckSendMsgId(byte[] data)

@@ -47,10 +47,13 @@ namespace CaoProv.Tests
         {
             int port = FreeUdpPort();
             using var vehicle = Vehicle.StartUdp(port);
-            // UDP では HEARTBEAT スレッドがないため、切断はスレッド終了待ち 30 秒の後に戻る
-            using var session = new Session($"ConnMode=0,Port={port}");
+            var session = new Session($"ConnMode=0,Port={port}");
 
             Assert.Equal("77,400,0,0,0,255,190", session.Execute("MAV_CMD_COMPONENT_ARM_DISARM", "1", "0"));
+            // HEARTBEAT スレッドのない UDP でも、切断はスレッド終了待ちを打ち切らずに戻る
+            DateTime start = DateTime.Now;
+            session.Dispose();
+            Assert.True((DateTime.Now - start).TotalSeconds < 10);
         }
 
         [Fact]

@@ -31,6 +31,8 @@ namespace CaoProv.Tests
         public void Accept()
         {
             m_Socket = m_Listener.AcceptSocket();
+            // 閉じるときは RST を送る
+            m_Socket.LingerState = new LingerOption(true, 0);
             m_Heartbeat = new Timer(_ => Write(Frame(MAVLINK_MSG_ID.HEARTBEAT, new mavlink_heartbeat_t(0, 2, 0, 0, 3, 3))), null, 0, 500);
             new Thread(() =>
             {

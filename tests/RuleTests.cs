@@ -85,6 +85,22 @@ namespace CaoProv.Tests
         }
 
         [Fact]
+        public void Disconnect_AfterTheVehicleResetTheConnection_ReturnsOnceTheFailedHeartbeatGivesUp()
+        {
+            using var peer = new LoopbackPeer();
+            var session = new Session(Session.Tcp(peer.Port));
+            peer.Accept();
+            Assert.True(session.Received("HEARTBEAT", value => true));
+            peer.Dispose();
+            Thread.Sleep(3000);
+
+            // HEARTBEAT の送信は 8 秒おきに 3 回失敗してから諦める(プロセスは落ちない)
+            DateTime start = DateTime.Now;
+            session.Dispose();
+            Assert.InRange((DateTime.Now - start).TotalSeconds, 15, 25);
+        }
+
+        [Fact]
         public void Receive_RebuildsSplitAndJoinedFrames_AndDropsUnknownIds()
         {
             using var peer = new LoopbackPeer();
