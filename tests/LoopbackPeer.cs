@@ -17,7 +17,6 @@ namespace CaoProv.Tests
         private readonly MavlinkParse m_Parser = new MavlinkParse();
         private readonly List<byte> m_Received = new List<byte>();
         private Socket m_Socket;
-        private Timer m_Heartbeat;
         private bool m_Closed;
 
         public LoopbackPeer()
@@ -33,7 +32,14 @@ namespace CaoProv.Tests
             m_Socket = m_Listener.AcceptSocket();
             // 閉じるときは RST を送る
             m_Socket.LingerState = new LingerOption(true, 0);
-            m_Heartbeat = new Timer(_ => Write(Frame(MAVLINK_MSG_ID.HEARTBEAT, new mavlink_heartbeat_t(0, 2, 0, 0, 3, 3))), null, 0, 500);
+            new Thread(() =>
+            {
+                while (!m_Closed)
+                {
+                    Write(Frame(MAVLINK_MSG_ID.HEARTBEAT, new mavlink_heartbeat_t(0, 2, 0, 0, 3, 3)));
+                    Thread.Sleep(500);
+                }
+            }) { IsBackground = true }.Start();
             new Thread(() =>
             {
                 byte[] buffer = new byte[1024];
@@ -100,7 +106,6 @@ namespace CaoProv.Tests
             lock (m_Parser)
             {
                 m_Closed = true;
-                m_Heartbeat?.Dispose();
                 m_Socket?.Close();
                 m_Listener.Stop();
             }
