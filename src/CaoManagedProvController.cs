@@ -1339,9 +1339,9 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                                 // ドローン情報受信
                                 sock.ReceiveFrom(recvBuf, 0, recvBuf.Length, SocketFlags.None, ref m_Remote);
 
-                                var isSTX_v1 = Array.IndexOf(recvBuf, (byte)0xFE);
-                                var isSTX_v2 = Array.IndexOf(recvBuf, (byte)0xFD);
-                                if (isSTX_v1 > -1 && isSTX_v2 < 0)
+                                var stxIndexV1 = Array.IndexOf(recvBuf, (byte)0xFE);
+                                var stxIndexV2 = Array.IndexOf(recvBuf, (byte)0xFD);
+                                if (stxIndexV1 > -1 && stxIndexV2 < 0)
                                 {
                                     DebugLog(nameof(Connection), $"xxxxx受信した電文の形式はMAVLink1です。xxxxx", DebugLevel.ERROR);
                                     sock.Close();
@@ -1609,24 +1609,24 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                             }
 
                             // パースしたメッセージを扱いやすい形式に変換
-                            var m_MavMessage = new MAVLinkMessage(receiveMsg);
-                            if (m_MavMessage.payloadlength <= 0)
+                            var mavMessage = new MAVLinkMessage(receiveMsg);
+                            if (mavMessage.payloadlength <= 0)
                             {
-                                DebugLog(nameof(Send), $"受信データ欠落あり。 メッセージID:{m_MavMessage.msgid}", DebugLevel.DEBUG);
+                                DebugLog(nameof(Send), $"受信データ欠落あり。 メッセージID:{mavMessage.msgid}", DebugLevel.DEBUG);
                                 continue;
                             }
                             else
                             {
                                 // 応答送信の確認
-                                if ((uint)MAVLINK_MSG_ID.COMMAND_ACK == m_MavMessage.msgid)
+                                if ((uint)MAVLINK_MSG_ID.COMMAND_ACK == mavMessage.msgid)
                                 {
                                     // COMMAND_ACKメッセージの場合
                                     mavlink_command_ack_t commandAck = new mavlink_command_ack_t();
-                                    commandAck = (mavlink_command_ack_t)m_MavMessage.data;
+                                    commandAck = (mavlink_command_ack_t)mavMessage.data;
                                     if (m_SendCommand == commandAck.command)
                                     {
                                         // 受信成功
-                                        returnValue = CreateMessageCommandAck((int)m_MavMessage.msgid, m_MavMessage.data);
+                                        returnValue = CreateMessageCommandAck((int)mavMessage.msgid, mavMessage.data);
                                         m_AckReceiveFlag = true;
                                         break;
                                     }
@@ -1634,44 +1634,44 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                                 else if (m_SendMessage == MAVLINK_MSG_ID.MISSION_COUNT)
                                 {
                                     // MISSION_COUNTメッセージの応答確認
-                                    if ((uint)MAVLINK_MSG_ID.MISSION_REQUEST_INT == m_MavMessage.msgid)
+                                    if ((uint)MAVLINK_MSG_ID.MISSION_REQUEST_INT == mavMessage.msgid)
                                     {
-                                        returnValue = CreateMessageMissionRequestInt((int)m_MavMessage.msgid, m_MavMessage.data);
+                                        returnValue = CreateMessageMissionRequestInt((int)mavMessage.msgid, mavMessage.data);
                                         break;
                                     }
-                                    else if ((uint)MAVLINK_MSG_ID.MISSION_REQUEST == m_MavMessage.msgid)
+                                    else if ((uint)MAVLINK_MSG_ID.MISSION_REQUEST == mavMessage.msgid)
                                     {
-                                        returnValue = CreateMessageMissionRequest((int)m_MavMessage.msgid, m_MavMessage.data);
+                                        returnValue = CreateMessageMissionRequest((int)mavMessage.msgid, mavMessage.data);
                                         break;
                                     }
-                                    else if (m_MissionCount == 0 && (uint)MAVLINK_MSG_ID.MISSION_ACK == m_MavMessage.msgid)
+                                    else if (m_MissionCount == 0 && (uint)MAVLINK_MSG_ID.MISSION_ACK == mavMessage.msgid)
                                     {
-                                        returnValue = CreateMessageMissionAck((int)m_MavMessage.msgid, m_MavMessage.data);
+                                        returnValue = CreateMessageMissionAck((int)mavMessage.msgid, mavMessage.data);
                                         break;
                                     }
                                 }
                                 else if (m_SendMessage == MAVLINK_MSG_ID.MISSION_ITEM_INT)
                                 {
                                     // MISSION_ITEM_INTメッセージの応答確認
-                                    if ((uint)MAVLINK_MSG_ID.MISSION_ACK == m_MavMessage.msgid)
+                                    if ((uint)MAVLINK_MSG_ID.MISSION_ACK == mavMessage.msgid)
                                     {
-                                        returnValue = CreateMessageMissionAck((int)m_MavMessage.msgid, m_MavMessage.data);
+                                        returnValue = CreateMessageMissionAck((int)mavMessage.msgid, mavMessage.data);
                                         break;
                                     }
-                                    else if ((uint)MAVLINK_MSG_ID.MISSION_REQUEST_INT == m_MavMessage.msgid)
+                                    else if ((uint)MAVLINK_MSG_ID.MISSION_REQUEST_INT == mavMessage.msgid)
                                     {
-                                        returnValue = CreateMessageMissionRequestInt((int)m_MavMessage.msgid, m_MavMessage.data);
+                                        returnValue = CreateMessageMissionRequestInt((int)mavMessage.msgid, mavMessage.data);
                                         break;
                                     }
-                                    else if ((uint)MAVLINK_MSG_ID.MISSION_REQUEST == m_MavMessage.msgid)
+                                    else if ((uint)MAVLINK_MSG_ID.MISSION_REQUEST == mavMessage.msgid)
                                     {
-                                        returnValue = CreateMessageMissionRequest((int)m_MavMessage.msgid, m_MavMessage.data);
+                                        returnValue = CreateMessageMissionRequest((int)mavMessage.msgid, mavMessage.data);
                                         break;
                                     }
                                 }
 
                                 // 受信した電文で通知メッセージを扱う
-                                NoticeDroneMessage((int)m_MavMessage.msgid, m_MavMessage.data);
+                                NoticeDroneMessage((int)mavMessage.msgid, mavMessage.data);
                             }
                         }
                     }
@@ -1731,15 +1731,15 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                         }
 
                         // パースしたメッセージを扱いやすい形式に変換
-                        var m_MavMessage = new MAVLinkMessage(receiveMsg);
+                        var mavMessage = new MAVLinkMessage(receiveMsg);
 
                         // 受信した電文で通知メッセージを扱う
-                        NoticeDroneMessage((int)m_MavMessage.msgid, m_MavMessage.data);
+                        NoticeDroneMessage((int)mavMessage.msgid, mavMessage.data);
                         if (m_Fatal == true)
                         {
                             break;
                         }
-                        m_MavMessage = null;
+                        mavMessage = null;
                     }
                 }
                 catch (AccessViolationException ex)
@@ -2085,7 +2085,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                         case (int)MAVLINK_MSG_ID.MISSION_CURRENT:
                             //機体実行中ミッション番号
                             DebugLog(nameof(NoticeDroneMessage), $"MISSION_CURRENT", DebugLevel.DEBUG);
-                            message = CreateMessageMissionCurent(msgId, receiveData);
+                            message = CreateMessageMissionCurrent(msgId, receiveData);
                             break;
                         default:
                             // 未実装の場合、何もしない
@@ -2253,31 +2253,31 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                         }
 
                         // パースしたメッセージを扱いやすい形式に変換
-                        var m_MavMessage = new MAVLinkMessage(receiveMsg);
-                        if (m_MavMessage.payloadlength <= 0)
+                        var mavMessage = new MAVLinkMessage(receiveMsg);
+                        if (mavMessage.payloadlength <= 0)
                         {
-                            DebugLog(nameof(SendStop), $"受信データ欠落あり。 メッセージID:{ m_MavMessage.msgid}", DebugLevel.DEBUG);
+                            DebugLog(nameof(SendStop), $"受信データ欠落あり。 メッセージID:{ mavMessage.msgid}", DebugLevel.DEBUG);
                             continue;
                         }
                         else
                         {
                             // 応答送信の確認
-                            if ((uint)MAVLINK_MSG_ID.COMMAND_ACK == m_MavMessage.msgid)
+                            if ((uint)MAVLINK_MSG_ID.COMMAND_ACK == mavMessage.msgid)
                             {
                                 // COMMAND_ACKメッセージの場合
                                 mavlink_command_ack_t commandAck = new mavlink_command_ack_t();
-                                commandAck = (mavlink_command_ack_t)m_MavMessage.data;
+                                commandAck = (mavlink_command_ack_t)mavMessage.data;
                                 if (m_SendCommand == commandAck.command)
                                 {
                                     // 受信成功
-                                    returnValue = CreateMessageCommandAck((int)m_MavMessage.msgid, m_MavMessage.data);
+                                    returnValue = CreateMessageCommandAck((int)mavMessage.msgid, mavMessage.data);
                                     m_AckReceiveFlag = true;
                                     break;
                                 }
                             }
 
                             // 受信した電文で通知メッセージを扱う
-                            NoticeDroneMessage((int)m_MavMessage.msgid, m_MavMessage.data);
+                            NoticeDroneMessage((int)mavMessage.msgid, mavMessage.data);
                         }
 
                     }
@@ -2443,18 +2443,18 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_heartbeat_t heatBeatData = new mavlink_heartbeat_t();
-                heatBeatData = (mavlink_heartbeat_t)receiveData;
+                mavlink_heartbeat_t heartBeatData = new mavlink_heartbeat_t();
+                heartBeatData = (mavlink_heartbeat_t)receiveData;
 
                 // 通知メッセージ作成
                 // 戻り値作成
                 object[] returnMessage = new object[6];
-                returnMessage[0] = heatBeatData.custom_mode;
-                returnMessage[1] = heatBeatData.type;
-                returnMessage[2] = heatBeatData.autopilot;
-                returnMessage[3] = heatBeatData.base_mode;
-                returnMessage[4] = heatBeatData.system_status;
-                returnMessage[5] = heatBeatData.mavlink_version;
+                returnMessage[0] = heartBeatData.custom_mode;
+                returnMessage[1] = heartBeatData.type;
+                returnMessage[2] = heartBeatData.autopilot;
+                returnMessage[3] = heartBeatData.base_mode;
+                returnMessage[4] = heartBeatData.system_status;
+                returnMessage[5] = heartBeatData.mavlink_version;
                 message = new CaoManagedProvMessage(msgid, returnMessage, DateTime.Now, "HEARTBEAT");
             }
             catch (Exception ex)
@@ -2656,7 +2656,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
         /// <param name="msgid">データ受信したメッセージID</param>
         /// <param name="receiveData">受信データ</param>
         /// <returns></returns>
-        private CaoManagedProvMessage CreateMessageMissionCurent(int msgid, object receiveData)
+        private CaoManagedProvMessage CreateMessageMissionCurrent(int msgid, object receiveData)
         {
             CaoManagedProvMessage message = null;
 
@@ -2675,7 +2675,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             }
             catch (Exception ex)
             {
-                DebugLog(nameof(CreateMessageMissionCurent), $"ERROR {ex.ToString()}", DebugLevel.FATAL);
+                DebugLog(nameof(CreateMessageMissionCurrent), $"ERROR {ex.ToString()}", DebugLevel.FATAL);
                 throw ex;
             }
             return message;
@@ -2713,7 +2713,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                 {
                     case DebugLevel.DEBUG: label = "DEBUG"; break;
                     case DebugLevel.INFO: label = "INFO"; break;
-                    case DebugLevel.BREAK: label = "WARN"; break;
+                    case DebugLevel.WARN: label = "WARN"; break;
                     case DebugLevel.ERROR: label = "ERROR"; break;
                     case DebugLevel.FATAL: label = "FATAL"; break;
                     default: label = "DEBUG"; break;

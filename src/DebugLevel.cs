@@ -7,7 +7,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
     {
         DEBUG = 0,
         INFO = 1,
-        BREAK = 2,
+        WARN = 2,
         ERROR = 3,
         FATAL = 4,
     }
