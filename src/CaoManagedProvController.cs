@@ -275,7 +275,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                 //ドローン通信処理
                 this.Connection();
 
-                if (m_ConnMode != 0)
+                if (m_ConnMode != (int)ConnectMode.UDP_CLIENT)
                 {
                     //ハートビート送信スレッド
                     m_HeartBeatThread = new Thread(new ThreadStart(this.SendHeartbeat));
@@ -389,7 +389,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
 
             while (!m_TelegramQueue.IsEmpty)
             {
-                m_TelegramQueue.TryDequeue(out var dayta);
+                m_TelegramQueue.TryDequeue(out _);
             }
 
             // 切断処理
@@ -416,9 +416,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
         {
             get
             {
-                int attribute = 0;
-
-                return attribute;
+                return 0;
             }
         }
 
@@ -670,7 +668,6 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
         private object SendMissionCount(object[] param)
         {
             // 送信ミッション数
-            m_MissionCount = 0;
             if (!ushort.TryParse(param[0].ToString(), out m_MissionCount))
             {
                 throw new COMException("パラメータが不正です");
@@ -1621,8 +1618,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                                 if ((uint)MAVLINK_MSG_ID.COMMAND_ACK == mavMessage.msgid)
                                 {
                                     // COMMAND_ACKメッセージの場合
-                                    mavlink_command_ack_t commandAck = new mavlink_command_ack_t();
-                                    commandAck = (mavlink_command_ack_t)mavMessage.data;
+                                    mavlink_command_ack_t commandAck = (mavlink_command_ack_t)mavMessage.data;
                                     if (m_SendCommand == commandAck.command)
                                     {
                                         // 受信成功
@@ -1711,9 +1707,8 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
 
                     lock (m_ProcLock)
                     {
-                        byte[] receiveMsg = new byte[0];
                         // ドローンからの電文受信
-                        receiveMsg = this.ParseTelegram();
+                        byte[] receiveMsg = this.ParseTelegram();
 
                         if (m_Fatal == true)
                         {
@@ -2265,8 +2260,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                             if ((uint)MAVLINK_MSG_ID.COMMAND_ACK == mavMessage.msgid)
                             {
                                 // COMMAND_ACKメッセージの場合
-                                mavlink_command_ack_t commandAck = new mavlink_command_ack_t();
-                                commandAck = (mavlink_command_ack_t)mavMessage.data;
+                                mavlink_command_ack_t commandAck = (mavlink_command_ack_t)mavMessage.data;
                                 if (m_SendCommand == commandAck.command)
                                 {
                                     // 受信成功
@@ -2308,8 +2302,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_command_ack_t commandAckData = new mavlink_command_ack_t();
-                commandAckData = (mavlink_command_ack_t)receiveData;
+                mavlink_command_ack_t commandAckData = (mavlink_command_ack_t)receiveData;
 
                 // 戻り値作成
                 returnValue[0] = msgid;
@@ -2343,8 +2336,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
 
             try
             {
-                mavlink_mission_request_int_t missionRequestInt = new mavlink_mission_request_int_t();
-                missionRequestInt = (mavlink_mission_request_int_t)receiveData;
+                mavlink_mission_request_int_t missionRequestInt = (mavlink_mission_request_int_t)receiveData;
 
                 // 戻り値作成
                 returnValue[0] = msgid;
@@ -2374,8 +2366,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
 
             try
             {
-                mavlink_mission_request_t missionRequest = new mavlink_mission_request_t();
-                missionRequest = (mavlink_mission_request_t)receiveData;
+                mavlink_mission_request_t missionRequest = (mavlink_mission_request_t)receiveData;
 
                 // 戻り値作成
                 returnValue[0] = msgid;
@@ -2405,8 +2396,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
 
             try
             {
-                mavlink_mission_ack_t missionAck = new mavlink_mission_ack_t();
-                missionAck = (mavlink_mission_ack_t)receiveData;
+                mavlink_mission_ack_t missionAck = (mavlink_mission_ack_t)receiveData;
 
                 // 戻り値作成
                 returnValue[0] = msgid;
@@ -2443,8 +2433,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_heartbeat_t heartBeatData = new mavlink_heartbeat_t();
-                heartBeatData = (mavlink_heartbeat_t)receiveData;
+                mavlink_heartbeat_t heartBeatData = (mavlink_heartbeat_t)receiveData;
 
                 // 通知メッセージ作成
                 // 戻り値作成
@@ -2478,8 +2467,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_battery_status_t batteryStatusData = new mavlink_battery_status_t();
-                batteryStatusData = (mavlink_battery_status_t)receiveData;
+                mavlink_battery_status_t batteryStatusData = (mavlink_battery_status_t)receiveData;
 
                 // 通知メッセージ作成
                 // 戻り値作成
@@ -2519,8 +2507,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_gps_raw_int_t gpsRaw = new mavlink_gps_raw_int_t();
-                gpsRaw = (mavlink_gps_raw_int_t)receiveData;
+                mavlink_gps_raw_int_t gpsRaw = (mavlink_gps_raw_int_t)receiveData;
 
                 // 通知メッセージ作成
                 // 戻り値作成
@@ -2563,8 +2550,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_global_position_int_t gpsPos = new mavlink_global_position_int_t();
-                gpsPos = (mavlink_global_position_int_t)receiveData;
+                mavlink_global_position_int_t gpsPos = (mavlink_global_position_int_t)receiveData;
 
                 // 通知メッセージ作成
                 // 戻り値作成
@@ -2601,8 +2587,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_extended_sys_state_t exSysState = new mavlink_extended_sys_state_t();
-                exSysState = (mavlink_extended_sys_state_t)receiveData;
+                mavlink_extended_sys_state_t exSysState = (mavlink_extended_sys_state_t)receiveData;
 
                 // 通知メッセージ作成
                 // 戻り値作成
@@ -2632,8 +2617,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_mission_item_reached_t itemReached = new mavlink_mission_item_reached_t();
-                itemReached = (mavlink_mission_item_reached_t)receiveData;
+                mavlink_mission_item_reached_t itemReached = (mavlink_mission_item_reached_t)receiveData;
 
                 // 通知メッセージ作成
                 // 戻り値作成
@@ -2663,8 +2647,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
             try
             {
                 // 処理判定
-                mavlink_mission_current_t missionCurrent = new mavlink_mission_current_t();
-                missionCurrent = (mavlink_mission_current_t)receiveData;
+                mavlink_mission_current_t missionCurrent = (mavlink_mission_current_t)receiveData;
 
                 // 通知メッセージ作成
                 // 戻り値作成
@@ -2724,7 +2707,7 @@ namespace CaoProv.DorvaLin.MAVLink_CLIENT
                 {
                     System.IO.Directory.CreateDirectory(directoryfile);
                 }
-                string dateFilePart = DateTime.Now.ToString("yyyyMMdd"); ;
+                string dateFilePart = DateTime.Now.ToString("yyyyMMdd");
                 System.IO.File.AppendAllText(directoryfile + "\\" + "DroneProv" + dateFilePart + ".log", log_str + "\r\n");
             }
         }
